@@ -1,0 +1,420 @@
+using System;
+using System.IO;
+using System.Collections.Generic;
+
+
+// read data from Monolith configuration file file.
+namespace DataSetLoading
+{
+    /// <summary>
+    /// Builds a downsampled 16-bit volume directly from raw A-scan files named
+    /// "&lt;horiz&gt;_&lt;vert&gt;.raw", with no reconstruction step; depth is the only axis that
+    /// is reduced.
+    /// </summary>
+    public class CfgRawDataSetReader : DataSetReader
+    {
+        protected int firstHorizPosition;
+        protected int lastHorizPosition;
+        protected int firstVertPosition;
+        protected int lastVertPosition;
+
+        protected int fileCountHoriz;
+        protected int fileCountVert;
+
+        protected int pixelHorizFromFile;
+        protected int pixelVertFromFile;
+        protected int pixelDepthFromFile;
+
+        private int pixelDepthLimit;
+        private double scaleDepth;
+
+        private int cubesPixelDepthLimit;
+        private double cubesScaleDepth;
+
+        public CfgRawDataSetReader(Int32 maxTextureAllSize, Int32 maxTextureDimSize, string dataFileName, bool isFull)
+            : base(maxTextureAllSize, maxTextureDimSize, dataFileName, isFull)
+        {
+        }
+
+        /// <summary>
+        /// The order is fixed: CheckForData sets the file counts and first indexes that ReadHeader
+        /// and ReadDataVolume rely on, and CheckSizes must set the depth limits before
+        /// ReadDataVolume allocates.
+        /// </summary>
+        public override LoadingErrorEnum Read()
+        {
+            if (!CheckForData())
+            {
+                return (LoadingErrorEnum.FileNotFound);
+            }
+
+            LoadingErrorEnum LReadInternalError = ReadHeader();
+            if (LReadInternalError != LoadingErrorEnum.OK)
+            {
+                return (LReadInternalError);
+            }
+            else
+            {
+                CheckSizes();
+                ReadDataVolume();
+                return (LoadingErrorEnum.OK);
+            }
+        }
+
+        /// <summary>
+        /// Scans the folder for the smallest and largest horizontal and vertical indexes. Names
+        /// that do not parse as two integers are ignored; gaps inside the range still count toward
+        /// the file counts.
+        /// </summary>
+        private bool CheckForData()
+        {
+            string fileNameWithExt = System.IO.Path.GetFileName(fileName);
+            string fileDirectory = System.IO.Path.GetDirectoryName(fileName);
+
+            // find the max and min for x and y
+            string[] files = System.IO.Directory.GetFiles(fileDirectory, "*_*.raw");
+
+            if (files.Length == 0)
+            {
+                return (false);
+            }
+
+            // The minimums start at Int32.MaxValue and the maximums at -1, so if nothing parses
+            // the counts come out below 1 and the check after the loop rejects the folder.
+            int oldI = Int32.MaxValue;
+            int oldJ = -1;
+            int newX = Int32.MaxValue;
+            int newY = -1;
+
+            for (int I = 0; I < files.Length; I++)
+            {
+                files[I] = files[I].Replace(fileDirectory + "\\", "");
+                files[I] = files[I].Replace(".raw", "");
+                // LastIndexOf is used so that only the last underscore splits the two indexes. A
+                // name with no underscore is never returned because of the "*_*.raw" filter.
+                int underScorePos = files[I].LastIndexOf("_"); // divides horizontal and vertical indexes
+                int horizPosition;
+                bool positionIsHoriz = Int32.TryParse(files[I].Remove(underScorePos), out horizPosition);
+                int vertPosition;
+                bool positionIsVert = Int32.TryParse(files[I].Remove(0, underScorePos + 1), out vertPosition);
+                if (positionIsHoriz && positionIsVert)
+                {
+                    if (horizPosition < oldI)
+                    {
+                        oldI = horizPosition;
+                    }
+                    if (horizPosition > oldJ)
+                    {
+                        oldJ = horizPosition;
+                    }
+                    if (vertPosition < newX)
+                    {
+                        newX = vertPosition;
+                    }
+                    if (vertPosition > newY)
+                    {
+                        newY = vertPosition;
+                    }
+                }
+            }
+
+            fileCountHoriz = oldJ - oldI + 1;
+            fileCountVert = newY - newX + 1;
+            if ((fileCountHoriz < 1) || (fileCountVert < 1))
+            {
+                return (false);
+            }
+
+            firstHorizPosition = oldI;
+            lastHorizPosition = oldJ;
+            firstVertPosition = newX;
+            lastVertPosition = newY;
+
+            // A single row or column is rejected here, so the volume always has at least 2x2
+            // files.
+            if (fileCountHoriz == 1 || fileCountVert == 1)
+            {
+                return (false);
+            }
+            else
+            {
+                return (true);
+            }
+        }
+
+        /// <summary>
+        /// Only the header of the file that was picked is read. Every other file in the folder is
+        /// assumed to share its depth, steps and velocity.
+        /// </summary>
+        private LoadingErrorEnum ReadHeader()
+        {
+            // read the header of the first file
+            if (!File.Exists(fileName))
+            {
+                return (LoadingErrorEnum.FileNotFound);
+            }
+            else
+            {
+                // read the data from the file
+                Int32 headerSize = 2048;
+                byte[] header = new byte[headerSize];
+                BinaryReader reader = new BinaryReader(File.OpenRead(fileName));
+                Int32 bitesRead = reader.Read(header, 0, headerSize);
+                reader.Close();
+
+                //verify the header
+                if (bitesRead > 0)
+                {
+                    // Bytes 4..7 must match a fixed signature; any other value is reported as
+                    // FileNotFound, not as a separate format error.
+                    if ((header[4] != 65) || (header[5] != 49) || (header[6] != 50) || (header[7] != 50))
+                    {
+                        return (LoadingErrorEnum.FileNotFound);
+                    }
+
+                    // verify data type
+                    // now read the second byte from file (it is 16 bit unsigned integer
+                    ushort channel = Decipher2ushort(header[2], header[3]);
+                    // Channel 1 shows a dialog on the calling thread and returns NoReport, so the
+                    // caller should not show a second message.
+                    if (channel == 1)
+                    {
+                        MessageForm mf = new MessageForm();
+                        mf.MessageText = DictionaryAdv.Languages.GuiResource.MessageNoMonolithSimple;
+                        mf.ShowDialog();
+                        mf.Dispose();
+                        return (LoadingErrorEnum.NoReport);
+                    }
+                    else if (channel == 2)
+                    {
+                        DataType = DataSetType.MONOLITH_CFG_ADVANCED;
+                    }
+                    else if (channel == 3)
+                    {
+                        DataType = DataSetType.MONOLITH_CFG_ADVANCED;
+                    }
+
+                    else
+                    {
+                        return (LoadingErrorEnum.FileNotFound);
+                    }
+                }
+                else
+                {
+                    return (LoadingErrorEnum.FileNotFound);
+                }
+                DataType = DataSetType.MONOLITH_CFG_ADVANCED;
+
+                pixelHorizFromFile = fileCountHoriz;
+                pixelVertFromFile = fileCountVert;
+                // read step (dist between 2 adjacent pixels in mm 
+                float stepHorizFromFile = (float)Decipher2ushort(header[206], header[207]);
+                float stepVertFromFile = (float)Decipher2ushort(header[208], header[209]);
+                // number of pixels in depth
+                pixelDepthFromFile = Decipher2ushort(header[160], header[161]);
+                //velocity in air
+                ushort velocityFromFile = Decipher2ushort(header[184], header[185]);
+                // The division is an integer division, done before the conversion to float, so the
+                // fraction is dropped: a byte of 25 gives 2, not 2.5. A byte below 10 gives 0, and
+                // the depth step then becomes infinite.
+                float samplingRate = header[197] / 10;
+                //step from one pixel to the adjacent pixel in mm
+                float stepDepthFromFile = velocityFromFile / (2000.0F * samplingRate);
+
+                // size for GL
+                originGLX = 0.0F;
+                originGLY = 0.0F;
+                originGLZ = 0.0F;
+
+                // The GL X axis follows the vertical file index and Z follows the horizontal one.
+                // Sizes are spans between the first and last sample, hence the -1.
+                sizeGLX = stepVertFromFile * (pixelVertFromFile - 1);
+                sizeGLY = stepDepthFromFile * (pixelDepthFromFile - 1);
+                sizeGLZ = stepHorizFromFile * (pixelHorizFromFile - 1);
+
+
+                // The display treats the samples as 10-bit values, even though ReadOneFile stores
+                // abs(Int16), which can reach 32768.
+                dataBitCount = 10;
+
+                return (LoadingErrorEnum.OK);
+            }
+        }
+
+
+        private static UInt16 Decipher2ushort(byte b0, byte b1)
+        {
+            // Little-endian: b0 is the low byte. For example, bytes 0x10 and 0x02 give 0x0210 =
+            // 528.
+            return ((UInt16)(b0 + ((b1 << 8) & 0xff00)));
+        }
+
+
+        /// <summary>
+        /// Only depth is scaled; the horizontal and vertical counts are used as they stand. In full
+        /// mode the depth limit is the total texture budget divided by the number of files, capped
+        /// at the largest texture dimension.
+        /// </summary>
+        private void CheckSizes()
+        {
+            int pixelHorizLimit;
+            int pixelVertLimit;
+
+            if (isFull)
+            {
+                // get max texture size by division X/Y 
+                pixelHorizLimit = this.maxTextureAllSize / pixelVertFromFile / pixelHorizFromFile;
+                if (pixelHorizLimit > this.maxTextureDimSize)
+                {
+                    pixelHorizLimit = this.maxTextureDimSize;
+                }
+            }
+            else
+            {
+                pixelHorizLimit = 1000;
+            }
+
+
+            if (pixelDepthFromFile > pixelHorizLimit)
+            {
+                double scaleHoriz = pixelDepthFromFile / (double)pixelHorizLimit;
+                // Floor(depth / (depth / limit)) gives back about the limit (it can be one less
+                // through rounding). The scale is then recomputed from that whole number, so that
+                // i / scale maps the last sample near the last slot.
+                pixelDepthLimit = (int)Math.Floor(pixelDepthFromFile / scaleHoriz);
+                scaleDepth = pixelDepthFromFile / (double)pixelDepthLimit;
+            }
+            else
+            {
+                pixelDepthLimit = pixelDepthFromFile;
+                scaleDepth = 1.0;
+            }
+
+            // dimension od data in GL <-> to save RAM
+            dimensionGLX = pixelVertFromFile;
+            dimensionGLY = pixelDepthLimit;
+            dimensionGLZ = pixelHorizFromFile;
+
+            // cubes are procesed the same way - dimension_G?? is not needed because cubes are drawn by dataset's dimensions
+
+            if (isFull)
+            {
+                // The preview volume always uses 100 depth slots, whatever the mode. For example,
+                // 2000 samples give a scale of 20, so 20 samples fall into each slot.
+                pixelVertLimit = 100; // for cubes the X dimension is not important (we do not scale it), so we use limit for Y
+            }
+            else
+            {
+                pixelVertLimit = 100;
+            }
+
+            if (pixelDepthFromFile > pixelVertLimit)
+            {
+                double scaleVert = pixelDepthFromFile / (double)pixelVertLimit;
+                cubesPixelDepthLimit = (int)Math.Floor(pixelDepthFromFile / scaleVert);
+                cubesScaleDepth = pixelDepthFromFile / (double)cubesPixelDepthLimit;
+            }
+            else
+            {
+                cubesPixelDepthLimit = pixelDepthFromFile;
+                cubesScaleDepth = 1.0;
+            }
+
+            // dimension od cubes in GL <-> to save RAM
+            dimensionCubesX = pixelVertFromFile;
+            dimensionCubesY = cubesPixelDepthLimit;
+            dimensionCubesZ = pixelHorizFromFile;
+        }
+
+
+        private void ReadDataVolume()
+        {
+            string fileDirectory = System.IO.Path.GetDirectoryName(fileName);
+
+            // allocate memory for data and cubes
+            int dataSize = pixelHorizFromFile * pixelVertFromFile * pixelDepthLimit;
+            this.dataSet = new UInt16[dataSize];
+
+            int cubesSize = pixelHorizFromFile * pixelVertFromFile * cubesPixelDepthLimit;
+            this.cubesSet = new UInt16[cubesSize];
+
+            // read Bscans as several B-scans
+            for (int newPos = 0; newPos < pixelVertFromFile; newPos++)
+            {
+                string newString = Convert.ToString(firstVertPosition + newPos);
+                for (int oldPos = 0; oldPos < pixelHorizFromFile; oldPos++)
+                {
+                    string oldString = Convert.ToString(firstHorizPosition + oldPos);
+                    string actFileName = Path.Combine(fileDirectory, oldString + "_" + newString + ".raw");
+
+                    // read raw file to data
+                    if (File.Exists(actFileName))
+                    {
+                        ReadOneFile(actFileName, newPos, oldPos);
+                    }
+
+                    // calculate loaded percentage
+                    int ActLoaded = ((newPos * fileCountHoriz + (oldPos + 1)) * 100) / (fileCountVert * fileCountHoriz);
+
+                    // raise event
+                    if (ActLoaded > this.percentLoaded)
+                    {
+                        RaiseEvent(ActLoaded, "");
+                    }
+                    percentLoaded = ActLoaded;
+                }
+            }
+            RaiseEvent(100, "");
+        }
+
+        /// <summary>
+        /// Each depth sample is mapped to its nearest slot by rounding, then clamped. Several
+        /// samples that land on one slot are merged by keeping the largest absolute value.
+        /// </summary>
+        private void ReadOneFile(string actFileName, int vertInd, int horizInd)
+        {
+            BinaryReader reader = new BinaryReader(File.Open(actFileName, FileMode.Open));
+            try
+            {
+                for (int i = 0; i < pixelDepthFromFile; i++)
+                {
+                    // Rounding can give the value equal to the limit for the last samples; the
+                    // clamp below keeps the index inside the array.
+                    int indexDepth = (int)Math.Floor((float)i / scaleDepth + 0.5);
+                    if (indexDepth >= pixelDepthLimit)
+                    {
+                        indexDepth = pixelDepthLimit - 1;
+                    }
+
+                    int indexCubesDepth = (int)Math.Floor((float)i / cubesScaleDepth + 0.5);
+                    if (indexCubesDepth >= cubesPixelDepthLimit)
+                    {
+                        indexCubesDepth = cubesPixelDepthLimit - 1;
+                    }
+
+                    // keep the highest value
+                    UInt16 newValue = (UInt16)Math.Abs(reader.ReadInt16());
+
+                    // The layout is [horiz][depth][vert], with vert varying fastest, to match the
+                    // GL X = vert, Y = depth and Z = horiz mapping.
+                    Int32 index = horizInd * pixelDepthLimit * pixelVertFromFile + indexDepth * pixelVertFromFile + vertInd;
+                    if (dataSet[index] < newValue)
+                    {
+                        dataSet[index] = newValue;
+                    }
+
+                    Int32 cubesIndex = horizInd * cubesPixelDepthLimit * pixelVertFromFile + indexCubesDepth * pixelVertFromFile + vertInd;
+                    if (cubesSet[cubesIndex] < newValue)
+                    {
+                        cubesSet[cubesIndex] = newValue;
+                    }
+                }
+            }
+            catch
+            {
+            }
+            reader.Close();
+        }
+
+    }
+}
