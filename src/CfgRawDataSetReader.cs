@@ -88,7 +88,7 @@ namespace DataSetLoading
 
             for (int I = 0; I < files.Length; I++)
             {
-                files[I] = files[I].Replace(fileDirectory + "\\", "");
+                files[I] = files[I].Replace(fileDirectory + Path.DirectorySeparatorChar, "");
                 files[I] = files[I].Replace(".raw", "");
                 // LastIndexOf is used so that only the last underscore splits the two indexes. A
                 // name with no underscore is never returned because of the "*_*.raw" filter.

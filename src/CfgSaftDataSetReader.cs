@@ -128,7 +128,7 @@ namespace DataSetLoading
 
             for (int I = 0; I < files.Length; I++)
             {
-                files[I] = files[I].Replace(fileDirectory + "\\", "");
+                files[I] = files[I].Replace(fileDirectory + Path.DirectorySeparatorChar, "");
                 files[I] = files[I].Replace(".raw", "");
                 int underScorePos = files[I].LastIndexOf("_"); // divides horizontal and vertical indexes
                 int horizPosition;

@@ -125,7 +125,7 @@ namespace DataSetLoading
                 // This strips the directory and extension, leaving "<horiz>-<vert>". The last dash
                 // is the separator, so a negative first coordinate such as "-3-5" still parses as
                 // -3 and 5.
-                allFiles[i] = allFiles[i].Replace(dirName + "\\", "");
+                allFiles[i] = allFiles[i].Replace(dirName + Path.DirectorySeparatorChar, "");
                 allFiles[i] = allFiles[i].Replace(".vwr", "");
                 allFiles[i] = allFiles[i].Replace(".VWR", "");
 
@@ -363,8 +363,8 @@ namespace DataSetLoading
         //считывание - объёмные данные
         private void ReadDataVolume()
         {
-            //получить путь к файлам, как он получился из каталога с метафайлом + \\
-            string filesDir = Path.GetDirectoryName(fileName) + "\\";
+            //получить путь к файлам, как он получился из каталога с метафайлом + Path.DirectorySeparatorChar
+            string filesDir = Path.GetDirectoryName(fileName) + Path.DirectorySeparatorChar;
                       
             //считать размерность набора данных
             int pixelCount = pixelHorizLimit * pixelDepthLimit * pixelVertFromFile;
