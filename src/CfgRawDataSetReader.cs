@@ -214,10 +214,8 @@ namespace DataSetLoading
                 pixelDepthFromFile = Decipher2ushort(header[160], header[161]);
                 //velocity in air
                 ushort velocityFromFile = Decipher2ushort(header[184], header[185]);
-                // The division is an integer division, done before the conversion to float, so the
-                // fraction is dropped: a byte of 25 gives 2, not 2.5. A byte below 10 gives 0, and
-                // the depth step then becomes infinite.
-                float samplingRate = header[197] / 10;
+                // sampling rate, stored in tenths of MHz
+                float samplingRate = header[197] / 10.0F;
                 //step from one pixel to the adjacent pixel in mm
                 float stepDepthFromFile = velocityFromFile / (2000.0F * samplingRate);
 

@@ -250,10 +250,9 @@ namespace DataSetLoading
                 // number of pixels in depth
                 pixelDepthFromFile = Decipher2ushort(header[160], header[161]);
                 materialVelocity = Decipher2ushort(header[184], header[185]);
-                // samplingRate gets an integer division (ushort / int) before the conversion to
-                // float, so the tenths are lost here as well.
+                // sampling rate, stored in tenths of MHz
                 ushort velocity2ndHalfFirstStart = header[197];
-                samplingRate = velocity2ndHalfFirstStart / 10;
+                samplingRate = velocity2ndHalfFirstStart / 10.0F;
                 //step from one pixel to the adjacent pixel in mm
                 stepDepthFromFile = materialVelocity / (2000.0F * samplingRate);
 
