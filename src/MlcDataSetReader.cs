@@ -223,8 +223,7 @@ namespace DataSetLoading
             //данные о физических размерах для 3d окна
             originGLX = 0;  
             originGLY = 0;
-            // frameWidth_mm / 2 is integer division, so an odd width loses half a millimetre here.
-            originGLZ = edgeZero ? 0.0f : -(frameWidth_mm / 2) + (centerZero ? 0.0f : (vertDistBetweenLines / 2.0f));
+            originGLZ = edgeZero ? 0.0f : -(frameWidth_mm / 2.0f) + (centerZero ? 0.0f : (vertDistBetweenLines / 2.0f));
             
             sizeGLX = (float)stepVertFromFile * (pixelVertFromFile - 1);    
             sizeGLY = (float)frameHeight_mm;
