@@ -371,7 +371,7 @@ namespace DataSetLoading
         /// </summary>
         private void ReadOneFile(string actFileName, int vertInd, int horizInd)
         {
-            BinaryReader reader = new BinaryReader(File.Open(actFileName, FileMode.Open));
+            BinaryReader reader = new BinaryReader(File.OpenRead(actFileName));
             try
             {
                 for (int i = 0; i < pixelDepthFromFile; i++)
@@ -391,7 +391,7 @@ namespace DataSetLoading
                     }
 
                     // keep the highest value
-                    UInt16 newValue = (UInt16)Math.Abs(reader.ReadInt16());
+                    UInt16 newValue = (UInt16)Math.Abs((Int32)reader.ReadInt16());
 
                     // The layout is [horiz][depth][vert], with vert varying fastest, to match the
                     // GL X = vert, Y = depth and Z = horiz mapping.

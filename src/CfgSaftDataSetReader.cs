@@ -355,7 +355,7 @@ namespace DataSetLoading
 
         private void ReadOneFile(string actFileName, int vertInd, int horizInd)
         {
-            BinaryReader reader = new BinaryReader(File.Open(actFileName, FileMode.Open));
+            BinaryReader reader = new BinaryReader(File.OpenRead(actFileName));
             try
             {
                 for (int timePos = 0; timePos < pixelDepthFromFile; timePos++)

@@ -18,8 +18,10 @@ namespace DataSetLoading
         private AutoResetEvent _hasResult = new AutoResetEvent(false);
         private Boolean _disposed = false;
         private ThreadStart _method = null;
+        private Exception _exception = null;
 
         private Object locker = new Object();
+        private Object executeLocker = new Object();
 
         public CudaSingleThreadWorker(ThreadPriority priority)
         {
@@ -43,9 +45,15 @@ namespace DataSetLoading
                         // _disposed again and exits without setting _hasResult.
                         if (_method == null)
                             continue;
-                        // An exception from the delegate leaves the loop and ends the worker
-                        // thread, and it is not passed back to the caller of Execute.
-                        _method();
+                        // An exception from the delegate is passed back to the caller of Execute.
+                        try
+                        {
+                            _method();
+                        }
+                        catch (Exception exc)
+                        {
+                            _exception = exc;
+                        }
                     }
                     _hasResult.Set();
                 }
@@ -57,21 +65,30 @@ namespace DataSetLoading
         }
         /// <summary>
         /// Blocks until the worker has run the method. It must not be called after Dispose or from
-        /// the worker thread itself, since nothing would signal _hasResult.
+        /// the worker thread itself, since nothing would signal _hasResult. Callers on several
+        /// threads take turns. An exception from the method is rethrown here.
         /// </summary>
         public void Execute(ThreadStart method)
         {
             if (method == null)
                 throw new Exception("single worker method is null");
-            lock (locker)
+            lock (executeLocker)
             {
-                _method = method;
-            }
-            _hasWork.Set();
-            _hasResult.WaitOne();
-            lock (locker)
-            {
-                _method = null;
+                Exception exc;
+                lock (locker)
+                {
+                    _method = method;
+                }
+                _hasWork.Set();
+                _hasResult.WaitOne();
+                lock (locker)
+                {
+                    _method = null;
+                    exc = _exception;
+                    _exception = null;
+                }
+                if (exc != null)
+                    throw (exc);
             }
         }
         public void Dispose()

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Globalization;
 
 namespace DataSetLoading
 {
@@ -196,7 +197,7 @@ namespace DataSetLoading
             // This is the total span across the lines. Example: 5 lines spaced 10 mm apart give 40
             // mm.
             float vertDistBetweenLines = (float)ParseParameters(fileLines, "36:") * (vertLines - 1);   //расстояние между линейками
-            float frameStep_mm = ParseParameters(fileLines, "20:"); //смещение между соседними кадрами, в мм
+            float frameStep_mm = ParseFloatParameters(fileLines, "20:"); //смещение между соседними кадрами, в мм
             stepVertFromFile = ParseParameters(fileLines, "21:");
             int frameWidth_mm = ParseParameters(fileLines, "63:");  //ширина и глубина кадра и количество пикселов в нем
             int frameHeight_mm = ParseParameters(fileLines, "64:");
@@ -246,6 +247,18 @@ namespace DataSetLoading
             resStr = resStr.Replace(indStr, "");
             int res;
             if (Int32.TryParse(resStr, out res)) return res;
+            else return -1;
+        }
+
+        //the same search for a fractional value, such as the frame step
+        protected float ParseFloatParameters(string[] parLines, string indStr)
+        {
+            string resStr = parLines.FirstOrDefault(s => s.Length >= 3 && s.Substring(0, 3) == indStr);
+            if (resStr == null) return -1;
+
+            resStr = resStr.Replace(indStr, "");
+            float res;
+            if (Single.TryParse(resStr, NumberStyles.Float, CultureInfo.InvariantCulture, out res)) return res;
             else return -1;
         }
 
@@ -351,6 +364,7 @@ namespace DataSetLoading
             cubesSet = new UInt16[cubesPixelCount];
 
             string binFile = fileName.Replace(".mlc", ".vwr");
+            binFile = binFile.Replace(".MLC", ".VWR");
             // If the .vwr file is missing, the arrays stay all zero and the load is still reported
             // as complete.
             if (File.Exists(binFile)) ReadOneFileOneSlice(binFile, 0);
@@ -411,7 +425,7 @@ namespace DataSetLoading
         //считывается один файл
         private void ReadOneFile(string binFile, int vertOffset, int horizOffset)
         {
-            BinaryReader br = new BinaryReader(File.Open(binFile, FileMode.Open));
+            BinaryReader br = new BinaryReader(File.OpenRead(binFile));
             try
             {
                 for (int j = 0; j < frameHeight_px; j++)
@@ -459,7 +473,7 @@ namespace DataSetLoading
         //считывает одиночный файл 
         private void ReadOneFileOneSlice(string binFile, int horizOffset)
         {
-            BinaryReader br = new BinaryReader(File.Open(binFile, FileMode.Open));
+            BinaryReader br = new BinaryReader(File.OpenRead(binFile));
             
             try
             {

@@ -79,6 +79,7 @@ namespace DataSetLoading
 
                 //разбор на параметр и его значение
                 int parPos = line.IndexOf(':');
+                if (parPos == -1) continue;     //skip a blank line or one without a parameter
                 string indStr = line.Substring(0, parPos);
                 string valueStr = line.Substring(parPos + 1);
                 // Only the text between the first and second colons is used as the value.
@@ -191,7 +192,7 @@ namespace DataSetLoading
             cubesSet = new UInt16[cubesSize];
 
             //читать файл
-            BinaryReader br = new BinaryReader(File.Open(fileName, FileMode.Open));
+            BinaryReader br = new BinaryReader(File.OpenRead(fileName));
 
             for (int i = 0; i < frameCount; i++)
             {

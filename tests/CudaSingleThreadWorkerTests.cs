@@ -32,5 +32,34 @@ namespace DataSetLoading.Tests
             Assert.All(threads, id => Assert.Equal(threads[0], id));
             Assert.NotEqual(Thread.CurrentThread.ManagedThreadId, threads[0]);
         }
+
+        [Fact]
+        public void PassesExceptionsBackAndServesCallersInTurn()
+        {
+            using (CudaSingleThreadWorker worker = new CudaSingleThreadWorker(ThreadPriority.Normal))
+            {
+                // the delegate's exception reaches the caller, and the worker goes on
+                InvalidOperationException thrown = new InvalidOperationException("gpu");
+                Assert.Same(thrown, Record.Exception(() => worker.Execute(() => { throw thrown; })));
+
+                // callers on four threads at once: every delegate runs and every call returns
+                int count = 0;
+                Thread[] callers = new Thread[4];
+                for (int n = 0; n < callers.Length; n++)
+                {
+                    callers[n] = new Thread(() =>
+                    {
+                        for (int m = 0; m < 200; m++)
+                        {
+                            worker.Execute(() => count++);
+                        }
+                    });
+                    callers[n].IsBackground = true;
+                    callers[n].Start();
+                }
+                Assert.All(callers, caller => Assert.True(caller.Join(10000)));
+                Assert.Equal(800, count);
+            }
+        }
     }
 }

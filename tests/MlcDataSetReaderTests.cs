@@ -40,11 +40,16 @@ namespace DataSetLoading.Tests
         [Fact]
         public void ReadsVolumeGrid()
         {
-            MlcDataSetReader reader = new MlcDataSetReader(16000000, 2048, Write(Par, "Type:VOLUME", "0-0", "1-0", "0-1", "1-1"), false, true, true);
+            string file = Write(Par, "Type:VOLUME", "0-0", "1-0", "0-1", "1-1");
+            MlcDataSetReader reader = new MlcDataSetReader(16000000, 2048, file, false, true, true);
             List<int> progress = new List<int>();
             reader.ProgressChanged += (percent, message) => progress.Add(percent);
 
-            Assert.Equal(LoadingErrorEnum.OK, reader.Read());
+            // a frame that another program holds open for reading is still read
+            using (File.OpenRead(Path.Combine(Path.GetDirectoryName(file), "0-0.vwr")))
+            {
+                Assert.Equal(LoadingErrorEnum.OK, reader.Read());
+            }
             Assert.Equal(DataSetType.MIRALITE_MLC, reader.DataType);
             Assert.Equal(new[] { 2, 4, 10 }, new[] { reader.dimensionGLX, reader.dimensionGLY, reader.dimensionGLZ });
             Assert.Equal(new[] { 5f, 30f, 90f }, new[] { reader.sizeGLX, reader.sizeGLY, reader.sizeGLZ });
@@ -81,6 +86,26 @@ namespace DataSetLoading.Tests
             Assert.Equal(40f, frame.sizeGLZ);
             Assert.Equal(Pixel(1, 1, 2, 4), frame.dataSet[4 * 8 + 2 * 2]);
             Assert.Equal(Pixel(1, 1, 2, 4), frame.dataSet[4 * 8 + 2 * 2 + 1]);
+
+            // the same with upper-case extensions
+            string upper = Path.ChangeExtension(bscan, ".MLC");
+            File.Move(bscan, upper);
+            File.Move(Path.ChangeExtension(bscan, ".par"), Path.ChangeExtension(bscan, ".PAR"));
+            File.Move(Path.ChangeExtension(bscan, ".vwr"), Path.ChangeExtension(bscan, ".VWR"));
+            frame = new MlcDataSetReader(16000000, 2048, upper, false, true, true);
+            Assert.Equal(LoadingErrorEnum.OK, frame.Read());
+            Assert.Equal(Pixel(1, 1, 2, 4), frame.dataSet[4 * 8 + 2 * 2]);
+        }
+
+        [Fact]
+        public void FractionalFrameStep()
+        {
+            // 25.5 mm at 10 mm a pixel: the second frame starts 2 px on, the scan spans 65.5 mm
+            MlcDataSetReader reader = new MlcDataSetReader(16000000, 2048, Write(Par.Replace("20:50", "20:25.5"), "Type:VOLUME", "0-0", "1-0", "0-1", "1-1"), false, true, true);
+            Assert.Equal(LoadingErrorEnum.OK, reader.Read());
+            Assert.Equal(7, reader.dimensionGLZ);
+            Assert.Equal(65.5f, reader.sizeGLZ);
+            Assert.Equal(Pixel(1, 1, 3, 4), reader.dataSet[(2 + 4) * 8 + 3 * 2 + 1]);
         }
 
         [Theory]

@@ -38,6 +38,7 @@ namespace DataSetLoading.Tests
 
         private static short Sample(int h, int v, int i)
         {
+            if (h == 2 && v == 1 && i == 3) return (short.MinValue);
             return ((short)((i % 2 == 0 ? -1 : 1) * (100 * h + 10 * v + i)));
         }
 
@@ -55,7 +56,11 @@ namespace DataSetLoading.Tests
                 }
 
             CfgRawDataSetReader reader = new CfgRawDataSetReader(16000000, 2048, file, false);
-            Assert.Equal(LoadingErrorEnum.OK, reader.Read());
+            // an A-scan that another program holds open for reading is still read
+            using (File.OpenRead(Path.Combine(dir, "1_0.raw")))
+            {
+                Assert.Equal(LoadingErrorEnum.OK, reader.Read());
+            }
             Assert.Equal(DataSetType.MONOLITH_CFG_ADVANCED, reader.DataType);
             Assert.Equal(new[] { 2, Depth, 3 }, new[] { reader.dimensionGLX, reader.dimensionGLY, reader.dimensionGLZ });
             // depth step = velocity / (2000 * 2.5 MHz): the sampling rate keeps its tenths
@@ -64,8 +69,8 @@ namespace DataSetLoading.Tests
                 for (int v = 0; v < 2; v++)
                     for (int i = 0; i < Depth; i++)
                     {
-                        Assert.Equal((int)Math.Abs(Sample(h, v, i)), reader.dataSet[h * Depth * 2 + i * 2 + v]);
-                        Assert.Equal((int)Math.Abs(Sample(h, v, i)), reader.cubesSet[h * Depth * 2 + i * 2 + v]);
+                        Assert.Equal(Math.Abs((int)Sample(h, v, i)), reader.dataSet[h * Depth * 2 + i * 2 + v]);
+                        Assert.Equal(Math.Abs((int)Sample(h, v, i)), reader.cubesSet[h * Depth * 2 + i * 2 + v]);
                     }
         }
 

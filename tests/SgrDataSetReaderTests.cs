@@ -21,6 +21,8 @@ namespace DataSetLoading.Tests
 
             float shown = 0;
             SgrDataSetReader reader = new SgrDataSetReader(16000000, 2048, file, false);
+            // the data file is held open for reading by another program
+            using (File.OpenRead(file))
             using (Dialogs.Answer<EnterEncoderFactorForm>(f => { shown = f.EncoderFactor; f.EncoderFactor = 2.5f; }))
             {
                 Assert.Equal(LoadingErrorEnum.OK, reader.Read());
