@@ -68,7 +68,6 @@ namespace DataSetLoading
         /// </summary>
         private bool CheckForData()
         {
-            string fileNameWithExt = System.IO.Path.GetFileName(fileName);
             string fileDirectory = System.IO.Path.GetDirectoryName(fileName);
 
             // find the max and min for x and y
@@ -81,54 +80,54 @@ namespace DataSetLoading
 
             // The minimums start at Int32.MaxValue and the maximums at -1, so if nothing parses
             // the counts come out below 1 and the check after the loop rejects the folder.
-            int oldI = Int32.MaxValue;
-            int oldJ = -1;
-            int newX = Int32.MaxValue;
-            int newY = -1;
+            int horizMin = Int32.MaxValue;
+            int horizMax = -1;
+            int vertMin = Int32.MaxValue;
+            int vertMax = -1;
 
-            for (int I = 0; I < files.Length; I++)
+            for (int i = 0; i < files.Length; i++)
             {
-                files[I] = files[I].Replace(fileDirectory + Path.DirectorySeparatorChar, "");
-                files[I] = files[I].Replace(".raw", "");
+                files[i] = files[i].Replace(fileDirectory + Path.DirectorySeparatorChar, "");
+                files[i] = files[i].Replace(".raw", "");
                 // LastIndexOf is used so that only the last underscore splits the two indexes. A
                 // name with no underscore is never returned because of the "*_*.raw" filter.
-                int underScorePos = files[I].LastIndexOf("_"); // divides horizontal and vertical indexes
+                int underScorePos = files[i].LastIndexOf("_"); // divides horizontal and vertical indexes
                 int horizPosition;
-                bool positionIsHoriz = Int32.TryParse(files[I].Remove(underScorePos), out horizPosition);
+                bool positionIsHoriz = Int32.TryParse(files[i].Remove(underScorePos), out horizPosition);
                 int vertPosition;
-                bool positionIsVert = Int32.TryParse(files[I].Remove(0, underScorePos + 1), out vertPosition);
+                bool positionIsVert = Int32.TryParse(files[i].Remove(0, underScorePos + 1), out vertPosition);
                 if (positionIsHoriz && positionIsVert)
                 {
-                    if (horizPosition < oldI)
+                    if (horizPosition < horizMin)
                     {
-                        oldI = horizPosition;
+                        horizMin = horizPosition;
                     }
-                    if (horizPosition > oldJ)
+                    if (horizPosition > horizMax)
                     {
-                        oldJ = horizPosition;
+                        horizMax = horizPosition;
                     }
-                    if (vertPosition < newX)
+                    if (vertPosition < vertMin)
                     {
-                        newX = vertPosition;
+                        vertMin = vertPosition;
                     }
-                    if (vertPosition > newY)
+                    if (vertPosition > vertMax)
                     {
-                        newY = vertPosition;
+                        vertMax = vertPosition;
                     }
                 }
             }
 
-            fileCountHoriz = oldJ - oldI + 1;
-            fileCountVert = newY - newX + 1;
+            fileCountHoriz = horizMax - horizMin + 1;
+            fileCountVert = vertMax - vertMin + 1;
             if ((fileCountHoriz < 1) || (fileCountVert < 1))
             {
                 return (false);
             }
 
-            firstHorizPosition = oldI;
-            lastHorizPosition = oldJ;
-            firstVertPosition = newX;
-            lastVertPosition = newY;
+            firstHorizPosition = horizMin;
+            lastHorizPosition = horizMax;
+            firstVertPosition = vertMin;
+            lastVertPosition = vertMax;
 
             // A single row or column is rejected here, so the volume always has at least 2x2
             // files.

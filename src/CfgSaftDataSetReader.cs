@@ -110,7 +110,6 @@ namespace DataSetLoading
 
         private bool CheckForData()
         {
-            string fileNameWithExt = System.IO.Path.GetFileName(fileName);
             string fileDirectory = System.IO.Path.GetDirectoryName(fileName);
 
             // find the max and min for x and y
@@ -121,52 +120,52 @@ namespace DataSetLoading
                 return (false);
             }
 
-            int oldI = Int32.MaxValue;
-            int oldJ = -1;
-            int newX = Int32.MaxValue;
-            int newY = -1;
+            int horizMin = Int32.MaxValue;
+            int horizMax = -1;
+            int vertMin = Int32.MaxValue;
+            int vertMax = -1;
 
-            for (int I = 0; I < files.Length; I++)
+            for (int i = 0; i < files.Length; i++)
             {
-                files[I] = files[I].Replace(fileDirectory + Path.DirectorySeparatorChar, "");
-                files[I] = files[I].Replace(".raw", "");
-                int underScorePos = files[I].LastIndexOf("_"); // divides horizontal and vertical indexes
+                files[i] = files[i].Replace(fileDirectory + Path.DirectorySeparatorChar, "");
+                files[i] = files[i].Replace(".raw", "");
+                int underScorePos = files[i].LastIndexOf("_"); // divides horizontal and vertical indexes
                 int horizPosition;
-                bool positionIsHoriz = Int32.TryParse(files[I].Remove(underScorePos), out horizPosition);
+                bool positionIsHoriz = Int32.TryParse(files[i].Remove(underScorePos), out horizPosition);
                 int vertPosition;
-                bool positionIsVert = Int32.TryParse(files[I].Remove(0, underScorePos + 1), out vertPosition);
+                bool positionIsVert = Int32.TryParse(files[i].Remove(0, underScorePos + 1), out vertPosition);
                 if (positionIsHoriz && positionIsVert)
                 {
-                    if (horizPosition < oldI)
+                    if (horizPosition < horizMin)
                     {
-                        oldI = horizPosition;
+                        horizMin = horizPosition;
                     }
-                    if (horizPosition > oldJ)
+                    if (horizPosition > horizMax)
                     {
-                        oldJ = horizPosition;
+                        horizMax = horizPosition;
                     }
-                    if (vertPosition < newX)
+                    if (vertPosition < vertMin)
                     {
-                        newX = vertPosition;
+                        vertMin = vertPosition;
                     }
-                    if (vertPosition > newY)
+                    if (vertPosition > vertMax)
                     {
-                        newY = vertPosition;
+                        vertMax = vertPosition;
                     }
                 }
             }
 
-            fileCountHoriz = oldJ - oldI + 1;
-            fileCountVert = newY - newX + 1;
+            fileCountHoriz = horizMax - horizMin + 1;
+            fileCountVert = vertMax - vertMin + 1;
             if ((fileCountHoriz < 1) || (fileCountVert < 1))
             {
                 return (false);
             }
 
-            firstHorizPosition = oldI;
-            lastHorizPosition = oldJ;
-            firstVertPosition = newX;
-            lastVertPosition = newY;
+            firstHorizPosition = horizMin;
+            lastHorizPosition = horizMax;
+            firstVertPosition = vertMin;
+            lastVertPosition = vertMax;
 
             // Unlike the raw reader, a single row or a single column is accepted here, as long as
             // the other axis has at least 2 files. All three branches together amount to requiring
