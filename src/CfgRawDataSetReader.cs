@@ -336,29 +336,29 @@ namespace DataSetLoading
             this.cubesSet = new UInt16[cubesSize];
 
             // read Bscans as several B-scans
-            for (int newPos = 0; newPos < pixelVertFromFile; newPos++)
+            for (int vertPos = 0; vertPos < pixelVertFromFile; vertPos++)
             {
-                string newString = Convert.ToString(firstVertPosition + newPos);
-                for (int oldPos = 0; oldPos < pixelHorizFromFile; oldPos++)
+                string vertString = Convert.ToString(firstVertPosition + vertPos);
+                for (int horizPos = 0; horizPos < pixelHorizFromFile; horizPos++)
                 {
-                    string oldString = Convert.ToString(firstHorizPosition + oldPos);
-                    string actFileName = Path.Combine(fileDirectory, oldString + "_" + newString + ".raw");
+                    string horizString = Convert.ToString(firstHorizPosition + horizPos);
+                    string actFileName = Path.Combine(fileDirectory, horizString + "_" + vertString + ".raw");
 
                     // read raw file to data
                     if (File.Exists(actFileName))
                     {
-                        ReadOneFile(actFileName, newPos, oldPos);
+                        ReadOneFile(actFileName, vertPos, horizPos);
                     }
 
                     // calculate loaded percentage
-                    int ActLoaded = ((newPos * fileCountHoriz + (oldPos + 1)) * 100) / (fileCountVert * fileCountHoriz);
+                    int percent = ((vertPos * fileCountHoriz + (horizPos + 1)) * 100) / (fileCountVert * fileCountHoriz);
 
                     // raise event
-                    if (ActLoaded > this.percentLoaded)
+                    if (percent > this.percentLoaded)
                     {
-                        RaiseEvent(ActLoaded, "");
+                        RaiseEvent(percent, "");
                     }
-                    percentLoaded = ActLoaded;
+                    percentLoaded = percent;
                 }
             }
             RaiseEvent(100, "");

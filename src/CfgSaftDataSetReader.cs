@@ -325,29 +325,29 @@ namespace DataSetLoading
             inputData = new short[pixelHorizFromFile * pixelVertFromFile * pixelDepthFromFile];
 
             // read B-scans as several B-scans
-            for (int newPos = 0; newPos < pixelVertFromFile; newPos++)
+            for (int vertPos = 0; vertPos < pixelVertFromFile; vertPos++)
             {
-                string newString = Convert.ToString(firstVertPosition + newPos);
-                for (int oldPos = 0; oldPos < pixelHorizFromFile; oldPos++)
+                string vertString = Convert.ToString(firstVertPosition + vertPos);
+                for (int horizPos = 0; horizPos < pixelHorizFromFile; horizPos++)
                 {
-                    string oldString = Convert.ToString(firstHorizPosition + oldPos);
-                    string actFileName = Path.Combine(fileDirectory, oldString + "_" + newString + ".raw");
+                    string horizString = Convert.ToString(firstHorizPosition + horizPos);
+                    string actFileName = Path.Combine(fileDirectory, horizString + "_" + vertString + ".raw");
 
                     // read raw file to inputData
                     if (File.Exists(actFileName))
                     {
-                        ReadOneFile(actFileName, newPos, oldPos);
+                        ReadOneFile(actFileName, vertPos, horizPos);
                     }
 
                     // calculate loaded percentage
-                    int ActLoaded = ((newPos * fileCountHoriz + (oldPos + 1)) * 50) / (fileCountVert * fileCountHoriz);
+                    int percent = ((vertPos * fileCountHoriz + (horizPos + 1)) * 50) / (fileCountVert * fileCountHoriz);
 
                     // raise event
-                    if (ActLoaded > this.percentLoaded)
+                    if (percent > this.percentLoaded)
                     {
-                        RaiseEvent(ActLoaded, DictionaryAdv.Languages.GuiResource.DataLoading);
+                        RaiseEvent(percent, DictionaryAdv.Languages.GuiResource.DataLoading);
                     }
-                    percentLoaded = ActLoaded;
+                    percentLoaded = percent;
                 }
             }
         }
@@ -380,7 +380,7 @@ namespace DataSetLoading
             // Every call into the reconstruction object, from creation through use to disposal,
             // goes to one dedicated thread, because the GPU work has to stay on a single thread.
             CudaSingleThreadWorker _guiWorker = new CudaSingleThreadWorker(ThreadPriority.Normal);
-            float stepGLZ, maxOutputValue;
+            float stepGL, maxOutputValue;
             object locker;
 
             try
@@ -457,10 +457,10 @@ namespace DataSetLoading
 
             // The reconstructed voxels are drawn with a fixed spacing of 5 in GL on every axis,
             // not with the step sizes from the header.
-            stepGLZ = 5;
-            sizeGLX = stepGLZ * (pixelVertFromSaft - 1);
-            sizeGLY = stepGLZ * (pixelDepthFromSaft - 1);
-            sizeGLZ = stepGLZ * (pixelHorizFromSaft - 1);
+            stepGL = 5;
+            sizeGLX = stepGL * (pixelVertFromSaft - 1);
+            sizeGLY = stepGL * (pixelDepthFromSaft - 1);
+            sizeGLZ = stepGL * (pixelHorizFromSaft - 1);
 
             // used for scaling the dataSet values to the data type range (0.. 2^16 -1)
             maxOutputValue = 0.0F;
@@ -561,80 +561,80 @@ namespace DataSetLoading
             pixelVertLimit = (int)((double)this.pixelVertFromSaft / getScale);
             pixelDepthLimit = (int)((double)this.pixelDepthFromSaft / getScale);
 
-            int pixelHorizLimit3;
-            double scaleHoriz2;
+            int cubesPixelHorizLimit;
+            double cubesScaleHoriz;
             if (this.pixelHorizFromSaft > pixelHorizLimit)
             {
-                scaleHoriz2 = (double)this.pixelHorizFromSaft / (double)pixelHorizLimit;
-                pixelHorizLimit3 = (int)Math.Floor(this.pixelHorizFromSaft / scaleHoriz2);
-                scaleHoriz2 = (double)this.pixelHorizFromSaft / (double)pixelHorizLimit3; // in case original steps are equal raising from small numbers error is too big
+                cubesScaleHoriz = (double)this.pixelHorizFromSaft / (double)pixelHorizLimit;
+                cubesPixelHorizLimit = (int)Math.Floor(this.pixelHorizFromSaft / cubesScaleHoriz);
+                cubesScaleHoriz = (double)this.pixelHorizFromSaft / (double)cubesPixelHorizLimit; // in case original steps are equal raising from small numbers error is too big
             }
             else
             {
-                pixelHorizLimit3 = this.pixelHorizFromSaft;
-                scaleHoriz2 = 1.0;
+                cubesPixelHorizLimit = this.pixelHorizFromSaft;
+                cubesScaleHoriz = 1.0;
             }
 
-            int pixelVertLimit3;
-            double scaleVert2;
+            int cubesPixelVertLimit;
+            double cubesScaleVert;
             if (this.pixelVertFromSaft > pixelVertLimit)
             {
-                scaleVert2 = (double)this.pixelVertFromSaft / (double)pixelVertLimit;
-                pixelVertLimit3 = (int)Math.Floor(this.pixelVertFromSaft / scaleVert2);
-                scaleVert2 = (double)this.pixelVertFromSaft / (double)pixelVertLimit3; // in case original steps are equal raising from small numbers error is too big
+                cubesScaleVert = (double)this.pixelVertFromSaft / (double)pixelVertLimit;
+                cubesPixelVertLimit = (int)Math.Floor(this.pixelVertFromSaft / cubesScaleVert);
+                cubesScaleVert = (double)this.pixelVertFromSaft / (double)cubesPixelVertLimit; // in case original steps are equal raising from small numbers error is too big
             }
             else
             {
-                pixelVertLimit3 = this.pixelVertFromSaft;
-                scaleVert2 = 1.0;
+                cubesPixelVertLimit = this.pixelVertFromSaft;
+                cubesScaleVert = 1.0;
             }
 
-            int pixelDepthLimit3;
-            double scaleDepth2;
+            int cubesPixelDepthLimit;
+            double cubesScaleDepth;
             if (this.pixelDepthFromSaft > pixelDepthLimit)
             {
-                scaleDepth2 = (double)this.pixelDepthFromSaft / (double)pixelDepthLimit;
-                pixelDepthLimit3 = (int)Math.Floor(this.pixelDepthFromSaft / scaleDepth2);
-                scaleDepth2 = (double)this.pixelDepthFromSaft / (double)pixelDepthLimit3; // in case original steps are equal raising from small numbers error is too big
+                cubesScaleDepth = (double)this.pixelDepthFromSaft / (double)pixelDepthLimit;
+                cubesPixelDepthLimit = (int)Math.Floor(this.pixelDepthFromSaft / cubesScaleDepth);
+                cubesScaleDepth = (double)this.pixelDepthFromSaft / (double)cubesPixelDepthLimit; // in case original steps are equal raising from small numbers error is too big
             }
             else
             {
-                pixelDepthLimit3 = this.pixelDepthFromSaft;
-                scaleDepth2 = 1.0;
+                cubesPixelDepthLimit = this.pixelDepthFromSaft;
+                cubesScaleDepth = 1.0;
             }
             // dimension od cubes in GL <-> to save RAM
-            this.dimensionCubesX = pixelVertLimit3;
-            this.dimensionCubesY = pixelDepthLimit3;
-            this.dimensionCubesZ = pixelHorizLimit3;
+            this.dimensionCubesX = cubesPixelVertLimit;
+            this.dimensionCubesY = cubesPixelDepthLimit;
+            this.dimensionCubesZ = cubesPixelHorizLimit;
 
             int dataSetVolumeSize = pixelHorizLimit2 * pixelVertLimit2 * pixelDepthLimit2;
             this.dataSet = new UInt16[dataSetVolumeSize];
 
-            int cubesSetVolumeSize = pixelHorizLimit3 * pixelVertLimit3 * pixelDepthLimit3;
+            int cubesSetVolumeSize = cubesPixelHorizLimit * cubesPixelVertLimit * cubesPixelDepthLimit;
             this.cubesSet = new UInt16[cubesSetVolumeSize];
 
 
             // for each vertical position
-            for (int newPos = 0; newPos < this.pixelVertFromSaft; newPos++)
+            for (int vertPos = 0; vertPos < this.pixelVertFromSaft; vertPos++)
             {
-                int newPosNewLimit = Math.Min((int)Math.Floor((float)newPos / scaleVert + 0.5), pixelVertLimit2 - 1);
-                int newPosNewLimit2 = Math.Min((int)Math.Floor((float)newPos / scaleVert2 + 0.5), pixelVertLimit3 - 1);
+                int vertPosNewLimit = Math.Min((int)Math.Floor((float)vertPos / scaleVert + 0.5), pixelVertLimit2 - 1);
+                int cubesVertPosNewLimit = Math.Min((int)Math.Floor((float)vertPos / cubesScaleVert + 0.5), cubesPixelVertLimit - 1);
 
                 // for each horizontal position
-                for (int oldPos = 0; oldPos < this.pixelHorizFromSaft; oldPos++)
+                for (int horizPos = 0; horizPos < this.pixelHorizFromSaft; horizPos++)
                 {
-                    int oldPosNewLimit = Math.Min((int)Math.Floor((float)oldPos / scaleHoriz + 0.5), pixelHorizLimit2 - 1);
-                    int oldPosNewLimit2 = Math.Min((int)Math.Floor((float)oldPos / scaleHoriz2 + 0.5), pixelHorizLimit3 - 1);
+                    int horizPosNewLimit = Math.Min((int)Math.Floor((float)horizPos / scaleHoriz + 0.5), pixelHorizLimit2 - 1);
+                    int cubesHorizPosNewLimit = Math.Min((int)Math.Floor((float)horizPos / cubesScaleHoriz + 0.5), cubesPixelHorizLimit - 1);
 
                     // in all depth positions
                     for (int timePos = 0; timePos < this.pixelDepthFromSaft; timePos++)
                     {
                         // keep the index within the target size
                         int timePosNewLimit = Math.Min((int)Math.Floor((float)timePos / scaleDepth + 0.5), pixelDepthLimit2 - 1);
-                        int timePosNewLimit2 = Math.Min((int)Math.Floor((float)timePos / scaleDepth2 + 0.5), pixelDepthLimit3 - 1);
+                        int cubesTimePosNewLimit = Math.Min((int)Math.Floor((float)timePos / cubesScaleDepth + 0.5), cubesPixelDepthLimit - 1);
 
                         // outputData is read as [vert][horiz][depth], with depth fastest.
-                        float singlePointValue = this.outputData[(newPos * this.pixelHorizFromSaft + oldPos) * this.pixelDepthFromSaft + timePos] * this.outputScale;
+                        float singlePointValue = this.outputData[(vertPos * this.pixelHorizFromSaft + horizPos) * this.pixelDepthFromSaft + timePos] * this.outputScale;
                         if (singlePointValue > (float)UInt16.MaxValue)
                         {
                             singlePointValue = (float)UInt16.MaxValue;
@@ -642,13 +642,13 @@ namespace DataSetLoading
 
                         // This uses the same [horiz][depth][vert] display layout as the raw
                         // reader.
-                        int dataSetActInd = oldPosNewLimit * pixelDepthLimit2 * pixelVertLimit2 + timePosNewLimit * pixelVertLimit2 + newPosNewLimit;
+                        int dataSetActInd = horizPosNewLimit * pixelDepthLimit2 * pixelVertLimit2 + timePosNewLimit * pixelVertLimit2 + vertPosNewLimit;
                         if (this.dataSet[dataSetActInd] < (UInt16)singlePointValue)
                         {
                             this.dataSet[dataSetActInd] = (UInt16)singlePointValue;
                         }
 
-                        int cubesSetActInd = oldPosNewLimit2 * pixelDepthLimit3 * pixelVertLimit3 + timePosNewLimit2 * pixelVertLimit3 + newPosNewLimit2;
+                        int cubesSetActInd = cubesHorizPosNewLimit * cubesPixelDepthLimit * cubesPixelVertLimit + cubesTimePosNewLimit * cubesPixelVertLimit + cubesVertPosNewLimit;
                         if (this.cubesSet[cubesSetActInd] < (UInt16)singlePointValue)
                         {
                             this.cubesSet[cubesSetActInd] = (UInt16)singlePointValue;
