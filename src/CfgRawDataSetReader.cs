@@ -48,10 +48,10 @@ namespace DataSetLoading
                 return (LoadingErrorEnum.FileNotFound);
             }
 
-            LoadingErrorEnum LReadInternalError = ReadHeader();
-            if (LReadInternalError != LoadingErrorEnum.OK)
+            LoadingErrorEnum headerError = ReadHeader();
+            if (headerError != LoadingErrorEnum.OK)
             {
-                return (LReadInternalError);
+                return (headerError);
             }
             else
             {
@@ -158,11 +158,11 @@ namespace DataSetLoading
                 Int32 headerSize = 2048;
                 byte[] header = new byte[headerSize];
                 BinaryReader reader = new BinaryReader(File.OpenRead(fileName));
-                Int32 bitesRead = reader.Read(header, 0, headerSize);
+                Int32 bytesRead = reader.Read(header, 0, headerSize);
                 reader.Close();
 
                 //verify the header
-                if (bitesRead > 0)
+                if (bytesRead > 0)
                 {
                     // Bytes 4..7 must match a fixed signature; any other value is reported as
                     // FileNotFound, not as a separate format error.
@@ -254,31 +254,31 @@ namespace DataSetLoading
         /// </summary>
         private void CheckSizes()
         {
-            int pixelHorizLimit;
-            int pixelVertLimit;
+            int pixelDepthLimit_3d;
+            int pixelDepthLimit_cube;
 
             if (isFull)
             {
                 // get max texture size by division X/Y 
-                pixelHorizLimit = this.maxTextureAllSize / pixelVertFromFile / pixelHorizFromFile;
-                if (pixelHorizLimit > this.maxTextureDimSize)
+                pixelDepthLimit_3d = this.maxTextureAllSize / pixelVertFromFile / pixelHorizFromFile;
+                if (pixelDepthLimit_3d > this.maxTextureDimSize)
                 {
-                    pixelHorizLimit = this.maxTextureDimSize;
+                    pixelDepthLimit_3d = this.maxTextureDimSize;
                 }
             }
             else
             {
-                pixelHorizLimit = 1000;
+                pixelDepthLimit_3d = 1000;
             }
 
 
-            if (pixelDepthFromFile > pixelHorizLimit)
+            if (pixelDepthFromFile > pixelDepthLimit_3d)
             {
-                double scaleHoriz = pixelDepthFromFile / (double)pixelHorizLimit;
+                double scaleFactor = pixelDepthFromFile / (double)pixelDepthLimit_3d;
                 // Floor(depth / (depth / limit)) gives back about the limit (it can be one less
                 // through rounding). The scale is then recomputed from that whole number, so that
                 // i / scale maps the last sample near the last slot.
-                pixelDepthLimit = (int)Math.Floor(pixelDepthFromFile / scaleHoriz);
+                pixelDepthLimit = (int)Math.Floor(pixelDepthFromFile / scaleFactor);
                 scaleDepth = pixelDepthFromFile / (double)pixelDepthLimit;
             }
             else
@@ -298,17 +298,17 @@ namespace DataSetLoading
             {
                 // The preview volume always uses 100 depth slots, whatever the mode. For example,
                 // 2000 samples give a scale of 20, so 20 samples fall into each slot.
-                pixelVertLimit = 100; // for cubes the X dimension is not important (we do not scale it), so we use limit for Y
+                pixelDepthLimit_cube = 100; // for cubes the X dimension is not important (we do not scale it), so we use limit for Y
             }
             else
             {
-                pixelVertLimit = 100;
+                pixelDepthLimit_cube = 100;
             }
 
-            if (pixelDepthFromFile > pixelVertLimit)
+            if (pixelDepthFromFile > pixelDepthLimit_cube)
             {
-                double scaleVert = pixelDepthFromFile / (double)pixelVertLimit;
-                cubesPixelDepthLimit = (int)Math.Floor(pixelDepthFromFile / scaleVert);
+                double scaleFactor = pixelDepthFromFile / (double)pixelDepthLimit_cube;
+                cubesPixelDepthLimit = (int)Math.Floor(pixelDepthFromFile / scaleFactor);
                 cubesScaleDepth = pixelDepthFromFile / (double)cubesPixelDepthLimit;
             }
             else

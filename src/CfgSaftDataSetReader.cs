@@ -75,8 +75,8 @@ namespace DataSetLoading
                 return (LoadingErrorEnum.FileNotFound);
             }
 
-            InternalErrorEnum LReadInternalError = ReadHeader();
-            switch (LReadInternalError)
+            InternalErrorEnum headerError = ReadHeader();
+            switch (headerError)
             {
                 case InternalErrorEnum.FileNotFound:
                     {
@@ -200,11 +200,11 @@ namespace DataSetLoading
                 Int32 headerSize = 2048;
                 byte[] header = new byte[headerSize];
                 BinaryReader reader = new BinaryReader(File.OpenRead(fileName));
-                Int32 bitesRead = reader.Read(header, 0, headerSize);
+                Int32 bytesRead = reader.Read(header, 0, headerSize);
                 reader.Close();
 
                 //verify the header
-                if (bitesRead > 0)
+                if (bytesRead > 0)
                 {
                     if ((header[4] != 65) || (header[5] != 49) || (header[6] != 50) || (header[7] != 50))
                     {
@@ -250,8 +250,7 @@ namespace DataSetLoading
                 pixelDepthFromFile = Decipher2ushort(header[160], header[161]);
                 materialVelocity = Decipher2ushort(header[184], header[185]);
                 // sampling rate, stored in tenths of MHz
-                ushort velocity2ndHalfFirstStart = header[197];
-                samplingRate = velocity2ndHalfFirstStart / 10.0F;
+                samplingRate = header[197] / 10.0F;
                 //step from one pixel to the adjacent pixel in mm
                 stepDepthFromFile = materialVelocity / (2000.0F * samplingRate);
 
@@ -379,56 +378,56 @@ namespace DataSetLoading
 
             // Every call into the reconstruction object, from creation through use to disposal,
             // goes to one dedicated thread, because the GPU work has to stay on a single thread.
-            CudaSingleThreadWorker _guiWorker = new CudaSingleThreadWorker(ThreadPriority.Normal);
+            CudaSingleThreadWorker cudaWorker = new CudaSingleThreadWorker(ThreadPriority.Normal);
             float stepGL, maxOutputValue;
             object locker;
 
             try
             {
                 locker = new object();
-                A1220Monolith _saft = null;
+                A1220Monolith saft = null;
                 lock (locker)
                 {
-                    _guiWorker.Execute(() =>
+                    cudaWorker.Execute(() =>
                     {
-                        _saft = new A1220Monolith(this.pixelHorizFromFile, this.pixelVertFromFile, stepHorizFromFile, stepVertFromFile, 
+                        saft = new A1220Monolith(this.pixelHorizFromFile, this.pixelVertFromFile, stepHorizFromFile, stepVertFromFile, 
                                                                                 this.pixelDepthFromFile, materialVelocity / 1000F, 
                                                                                     this.samplingRate, this.stepDepthFromFile * (this.pixelDepthFromFile - 1));
                     });
                 }
 
-                // Execute blocks until the lambda has run, so _saft has been set when these lines
+                // Execute blocks until the lambda has run, so saft has been set when these lines
                 // are reached.
-                this.pixelHorizFromSaft = _saft.ResultSizeX;
-                this.pixelDepthFromSaft = _saft.ResultSizeY;
-                this.pixelVertFromSaft = _saft.SliceCount;
+                this.pixelHorizFromSaft = saft.ResultSizeX;
+                this.pixelDepthFromSaft = saft.ResultSizeY;
+                this.pixelVertFromSaft = saft.SliceCount;
 
                 lock (locker)
                 {
-                    _guiWorker.Execute(() =>
+                    cudaWorker.Execute(() =>
                     {
                         // The last argument is the number of positions that were read
                         // successfully.
-                        outputData = _saft.CalculateSaftRaw(inputData, inputMap, (from l in inputMap where l select l).Count());
+                        outputData = saft.CalculateSaftRaw(inputData, inputMap, (from l in inputMap where l select l).Count());
                     });
                 }
 
                 lock (locker)
                 {
-                    _guiWorker.Execute(() =>
+                    cudaWorker.Execute(() =>
                     {
-                        _saft.Dispose();
+                        saft.Dispose();
                         GC.SuppressFinalize(this);
                     });
                 }
-                _guiWorker.Dispose();
+                cudaWorker.Dispose();
             }
             catch (Exception exc)
             {
                 Trace.TraceError(exc.ToString());
                 // The worker is disposed on the error path too, so that its thread leaves its
                 // loop.
-                _guiWorker.Dispose();
+                cudaWorker.Dispose();
                 int code;
                 if (exc.GetType() == typeof(CudaErrorException))
                 {
