@@ -207,8 +207,8 @@ namespace DataSetLoading
                 pixelHorizFromFile = fileCountHoriz;
                 pixelVertFromFile = fileCountVert;
                 // read step (dist between 2 adjacent pixels in mm 
-                float stepHorizFromFile = (float)Decipher2ushort(header[206], header[207]);
-                float stepVertFromFile = (float)Decipher2ushort(header[208], header[209]);
+                float stepHorizFromFile = Decipher2ushort(header[206], header[207]);
+                float stepVertFromFile = Decipher2ushort(header[208], header[209]);
                 // number of pixels in depth
                 pixelDepthFromFile = Decipher2ushort(header[160], header[161]);
                 //velocity in air

@@ -244,8 +244,8 @@ namespace DataSetLoading
                 pixelHorizFromFile = fileCountHoriz;
                 pixelVertFromFile = fileCountVert;
                 // read step (dist between 2 adjacent pixels in mm 
-                stepHorizFromFile = (float)Decipher2ushort(header[206], header[207]);
-                stepVertFromFile = (float)Decipher2ushort(header[208], header[209]);
+                stepHorizFromFile = Decipher2ushort(header[206], header[207]);
+                stepVertFromFile = Decipher2ushort(header[208], header[209]);
                 // number of pixels in depth
                 pixelDepthFromFile = Decipher2ushort(header[160], header[161]);
                 materialVelocity = Decipher2ushort(header[184], header[185]);
@@ -634,9 +634,9 @@ namespace DataSetLoading
 
                         // outputData is read as [vert][horiz][depth], with depth fastest.
                         float singlePointValue = this.outputData[(vertPos * this.pixelHorizFromSaft + horizPos) * this.pixelDepthFromSaft + timePos] * this.outputScale;
-                        if (singlePointValue > (float)UInt16.MaxValue)
+                        if (singlePointValue > UInt16.MaxValue)
                         {
-                            singlePointValue = (float)UInt16.MaxValue;
+                            singlePointValue = UInt16.MaxValue;
                         }
 
                         // This uses the same [horiz][depth][vert] display layout as the raw

@@ -113,7 +113,7 @@ namespace DataSetLoading
             this.originGLY = originX;
             this.originGLZ = origin;
             //width - измерение строки матрицы, высотой задаётся ещё одно измерение. третье - перемещение за фиксированное к-во оборотов
-            this.sizeGLX = parW * (float)encoderFactor * (frameCount - 1);
+            this.sizeGLX = parW * encoderFactor * (frameCount - 1);
             this.sizeGLY = parH; //глубина
             this.sizeGLZ = originY;   //ширина
             this.dataBitCount = 8;
@@ -215,7 +215,7 @@ namespace DataSetLoading
                         if (widthPos >= cubesFrameWidthLimit) widthPos = cubesFrameWidthLimit - 1;
 
                         //прочитать пиксел и перебросить его в массив
-                        UInt16 val = (UInt16)br.ReadByte();
+                        UInt16 val = br.ReadByte();
 
                         //для основного набора данных
                         //координата в массиве  
